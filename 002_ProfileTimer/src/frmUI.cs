@@ -8,6 +8,7 @@ using System.Diagnostics;
 using CENative;
 using PRIRONOR.WM;
 using Win32;
+using PowerState = Win32.PowerState; // System.Windows.Forms has a PowerState of its own off the device
 
 namespace ProfileTimer
 {
@@ -75,6 +76,12 @@ namespace ProfileTimer
 			InitializeComponent();	
 		}
 
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new frmUI());
+		}
+
 		private void frmUI_Load(object sender, System.EventArgs e)
 		{			
 			Startup();
@@ -108,7 +115,6 @@ namespace ProfileTimer
 				SetFormProps();
 				BuildTodayLabel();
 				StartDayLabelTimer();
-				StartTimer();
 				DetermineTaskUI(false);
                 XmlReader reader = XmlReader.Create(MT.Common.Declarations.m_AppPath + @"\config.xml");
 				tvTimerProfiles.Nodes.Clear();
@@ -249,6 +255,7 @@ namespace ProfileTimer
 						} // Switch
 					}
 				}
+				StartTimer();
 				if ((int)DateTime.Today.DayOfWeek > 0)
 				{
 					// Profiles are indexed by list position, not by their DayOfWeek, so config.xml
@@ -558,6 +565,7 @@ namespace ProfileTimer
 					else
 					{
 						NextEventTime = m_CurrentSession.Activate;
+						SetDeviceDefaults();
 					}
 					UpdateUI();
 					return;

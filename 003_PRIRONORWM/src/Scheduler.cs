@@ -4,8 +4,8 @@ using System.Windows.Forms;
 using System.IO;
 using System.Media;
 using System.Xml;
-using PRIRONOR.Common;
-using PRIRONOR.Win32;
+using MT.Common;
+using Win32;
 
 namespace PRIRONOR.WM
 {
@@ -15,7 +15,7 @@ namespace PRIRONOR.WM
 
         private static Declarations.DeviceSoundOptions m_DefaultSoundOptions = null;
         private static Declarations.DeviceSoundOptions m_NextActionSoundOptions = null;
-        private static List<Declarations.DayProfile> m_listDayProfiles = new List<PRIRONOR.Common.Declarations.DayProfile>(7);
+        private static List<Declarations.DayProfile> m_listDayProfiles = new List<MT.Common.Declarations.DayProfile>(7);
         private static String m_sAction = "";
         private static DateTime m_dtEventTime = new DateTime();
         #endregion
@@ -33,7 +33,7 @@ namespace PRIRONOR.WM
                 // create instance of PT control sound wrapper...
                 var oSoundLib = new SoundControl_Interop();
 
-                string[] sActionFile = Directory.GetFiles(PRIRONOR.Common.Declarations.m_AppPath, "1_action_*");
+                string[] sActionFile = Directory.GetFiles(MT.Common.Declarations.m_AppPath, "1_action_*");
 
                 // Exactly one queued action file must exist; zero or several means the queue
                 // cannot be trusted, so every action file is removed and the run stops without
@@ -42,7 +42,7 @@ namespace PRIRONOR.WM
                 {
                     Methods.DeleteAnyFilesByType("action");
                     string sMessage = "Action files were incorrectly configured. Please restart PT.";
-                    Logger.WriteToLog(PRIRONOR.Common.Declarations.m_AppPath + "\\pt.txt", sMessage);
+                    Logger.WriteToLog(MT.Common.Declarations.m_AppPath + "\\pt.txt", sMessage);
                     System.Windows.Forms.MessageBox.Show(sMessage);
                     System.Windows.Forms.Application.Exit();
                     return;
@@ -179,8 +179,9 @@ namespace PRIRONOR.WM
                 //if today
                 if (dayProfile.DayOfWeek == DateTime.Today.DayOfWeek)
                 {
-                    //if today is last session and its the end time has already passed
-                    if (dayProfile.Sessions[dayProfile.Sessions.Count-1].Deactivate.Ticks + DateTime.Today.Ticks < DateTime.Now.Ticks)
+                    //if today is last session and its the end time has already passed (a last session that runs past midnight ends tomorrow)
+                    if (dayProfile.Sessions[dayProfile.Sessions.Count-1].Deactivate.Ticks + DateTime.Today.Ticks < DateTime.Now.Ticks &&
+                        dayProfile.Sessions[dayProfile.Sessions.Count-1].Deactivate > dayProfile.Sessions[dayProfile.Sessions.Count-1].Activate)
                     {
                         //then grab the first session on the next day
                         m_dtEventTime = DateTime.Today.AddDays(1) + m_listDayProfiles[(i + 1) % m_listDayProfiles.Count].Sessions[0].Activate;
@@ -246,7 +247,7 @@ namespace PRIRONOR.WM
                         switch (reader.Name)
                         {
                             case "dayProfile":
-                                Declarations.DayProfile dayProfile = new PRIRONOR.Common.Declarations.DayProfile();
+                                Declarations.DayProfile dayProfile = new MT.Common.Declarations.DayProfile();
                                 // The first attribute of a dayProfile element is taken as the day
                                 // name, parsed case-insensitively; an unknown name throws.
                                 reader.MoveToFirstAttribute();
@@ -259,7 +260,7 @@ namespace PRIRONOR.WM
                                     if (reader.Name == "dayProfile") break;
                                     if (reader.Name == "session" && reader.IsStartElement())
                                     {
-                                        Declarations.Session session = new PRIRONOR.Common.Declarations.Session();
+                                        Declarations.Session session = new MT.Common.Declarations.Session();
                                         while (reader.MoveToNextAttribute())
                                             switch (reader.Name)
                                             {
@@ -291,7 +292,7 @@ namespace PRIRONOR.WM
                                 m_listDayProfiles.Add(dayProfile);
                                 break;
                             case "default":
-                                m_DefaultSoundOptions = new PRIRONOR.Common.Declarations.DeviceSoundOptions();
+                                m_DefaultSoundOptions = new MT.Common.Declarations.DeviceSoundOptions();
                                 while (reader.MoveToNextAttribute())
                                     switch (reader.Name)
                                     {
