@@ -26,7 +26,7 @@ namespace ProfileTimer.Tests
                 stderr = phone.Run("Evvivan.exe");
                 Assert.Contains("FindWindow(Notes, (null))", stderr);
                 Assert.Contains("FindWindow((null), Notes)", stderr);
-                Assert.Contains("SendMessage((nil), 2, 0, 0)", stderr);
+                Assert.Contains("SendMessage((nil), 16, 0, 0)", stderr);
                 Assert.Contains("Evvivan attempted to close 'Notes', return code was '0'.", phone.Log);
                 Assert.Empty(phone.Queue("task"));
             }

@@ -76,6 +76,7 @@ namespace ProfileTimer.Tests
                 Assert.Equal(2, Registry.CurrentUser.OpenSubKey(@"ControlPanel\SoundCategories\Ring").GetValue("InitVol"));
                 Assert.Contains("*Immediate event run*\tInternal profile action run from PT [vibrate].", phone.Log);
                 Assert.Equal(new[] { "1_action_ring" }, phone.Queue("action"));
+                Assert.Equal("4", System.IO.File.ReadAllText(System.IO.Path.Combine(phone.Folder, "1_action_ring")));
                 Assert.Equal(1, Count(stderr, "CeRunAppAtTime"));
                 Assert.Contains(phone.RunAt("Scheduler.exe", Phone.Minute(60)), stderr);
                 Assert.StartsWith("Next event: Deactivate " + Phone.Minute(60).ToShortTimeString(), Text(form, "lblNextEvent"));
@@ -233,6 +234,9 @@ namespace ProfileTimer.Tests
                 string stderr = Phone.Stderr(() => ((Button)set).PerformClick());
 
                 Assert.Equal(new[] { "1_task_wifi" }, phone.Queue("task"));
+                // closed, so Evvivan can delete it
+                System.IO.File.Open(System.IO.Path.Combine(phone.Folder, "1_task_wifi"), System.IO.FileMode.Open,
+                    System.IO.FileAccess.ReadWrite, System.IO.FileShare.None).Dispose();
                 Match run = Regex.Match(stderr, @"CeRunAppAtTime\((.*), (.*)\)");
                 Assert.Equal(phone.Folder + "\\Evvivan.exe", run.Groups[1].Value);
                 Assert.InRange(DateTime.Parse(run.Groups[2].Value), expected.AddSeconds(-2), expected.AddSeconds(2));

@@ -8,19 +8,21 @@ namespace ProfileTimer.Tests
     public class SchedulerTests
     {
         // S1 and the choice of the next event: today's session is given in minutes from now
-        // (activate, deactivate); the performed action is the queued 1_action_* file.
+        // (activate, deactivate); the performed action is the queued 1_action_* file with its
+        // volume, and the queued one holds the session's volume 2, the default's 4 or Monday's 1.
         [SkippableTheory]
-        [InlineData("next session today", "ring", 60, 120, "1_action_vibrate", 60, 0)]
-        [InlineData("end of the current session", "vibrate", -60, 60, "1_action_ring", 60, 0)]
-        [InlineData("session past midnight", "silent", -60, -120, "1_action_ring", -120, 1)]
-        [InlineData("tomorrow's first session", "ring", -120, -60, "1_action_silent", 0, 1)]
-        public void PerformsTheQueuedActionAndQueuesTheNextEvent(string nextEvent, string performed, int activate, int deactivate,
-            string expectedFile, int expectedMinute, int expectedDay)
+        [InlineData("next session today", "ring", "3", 60, 120, "1_action_vibrate", 60, 0, "2")]
+        [InlineData("next session today after a ring with no volume", "ring", "", 60, 120, "1_action_vibrate", 60, 0, "2")]
+        [InlineData("end of the current session", "vibrate", "3", -60, 60, "1_action_ring", 60, 0, "4")]
+        [InlineData("session past midnight", "silent", "3", -60, -120, "1_action_ring", -120, 1, "4")]
+        [InlineData("tomorrow's first session", "ring", "3", -120, -60, "1_action_silent", 0, 1, "1")]
+        public void PerformsTheQueuedActionAndQueuesTheNextEvent(string nextEvent, string performed, string volume, int activate, int deactivate,
+            string expectedFile, int expectedMinute, int expectedDay, string expectedVolume)
         {
             Skip.IfNot(Phone.FitToday(activate, deactivate, 1), "the " + nextEvent + " can't be laid out within today at this hour");
             using (Phone phone = new Phone(Phone.Session(activate, deactivate, "vibrate", 2)))
             {
-                phone.Enqueue("1_action_" + performed, "3");
+                phone.Enqueue("1_action_" + performed, volume);
                 phone.Enqueue("2_task_sleep");
                 DateTime expected = expectedMinute == 0 ? DateTime.Today.AddDays(1).AddHours(8) : Phone.Minute(expectedMinute).AddDays(expectedDay);
 
@@ -28,11 +30,28 @@ namespace ProfileTimer.Tests
 
                 int soundType = performed == "ring" ? 0 : performed == "vibrate" ? 2 : 3;
                 Assert.Contains("SndSetSound(0, " + soundType + ", 1)", stderr);
-                Assert.Equal(performed == "ring", stderr.Contains("AudioUpdateFromRegistry()"));
+                Assert.Equal(performed == "ring" && volume != "", stderr.Contains("AudioUpdateFromRegistry()"));
                 Assert.Contains("*Schedule executed*\tPerformed profile action on timed schedule [" + performed + "].", phone.Log);
                 Assert.Equal(new[] { expectedFile }, phone.Queue("action"));
+                Assert.Equal(expectedVolume, File.ReadAllText(Path.Combine(phone.Folder, expectedFile)));
                 Assert.Equal(new[] { "2_task_sleep" }, phone.Queue("task"));
                 Assert.Contains(phone.RunAt("Scheduler.exe", expected), stderr);
+            }
+        }
+
+        [Fact]
+        public void AConfigThatCannotBeReadKeepsTheActionAndSchedulesNothing()
+        {
+            using (Phone phone = new Phone(Phone.OtherDaySession.Replace("volume=\"1\"", "volume=\"loud\"")))
+            {
+                phone.Enqueue("1_action_ring", "3");
+
+                string stderr = phone.Run("Scheduler.exe");
+
+                Assert.Contains("SndSetSound(0, 0, 1)", stderr);
+                Assert.Contains("The following error occurred: Input string was not in a correct format.", phone.Log);
+                Assert.Equal(new[] { "1_action_ring" }, phone.Queue("action"));
+                Assert.DoesNotContain("CeRunAppAtTime", stderr);
             }
         }
 

@@ -55,7 +55,7 @@ namespace Evvivan
 						{
 							hwnd=CoreDLL.FindWindow(null,sProcessName);
 						}			
-						IntPtr ret = CoreDLL.SendMessage(hwnd, 0x0002, 0, 0);
+						IntPtr ret = CoreDLL.SendMessage(hwnd, 0x0010, 0, 0); // WM_CLOSE asks the window to close
 						Logger.WriteToLog("Evvivan attempted to close '"+sProcessName+"', return code was '"+ret+"'.");
 						break;
 					}

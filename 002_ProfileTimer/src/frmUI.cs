@@ -116,8 +116,8 @@ namespace ProfileTimer
 				BuildTodayLabel();
 				StartDayLabelTimer();
 				DetermineTaskUI(false);
-                XmlReader reader = XmlReader.Create(MT.Common.Declarations.m_AppPath + @"\config.xml");
 				tvTimerProfiles.Nodes.Clear();
+                using (XmlReader reader = XmlReader.Create(MT.Common.Declarations.m_AppPath + @"\config.xml"))
 				while (reader.Read())
 				{
 					// The counter is reset for each top-level element, so session labels restart
@@ -169,12 +169,13 @@ namespace ProfileTimer
 													break;
 											}
 										}
-										// The minute count is a plain difference. For example,
-										// 08:00 - 17:30 shows 570 mins.
+										// The minute count is the difference, a day added when the
+										// session runs past midnight. For example, 08:00 - 17:30
+										// shows 570 mins and 22:00 - 06:00 shows 480 mins.
 										sessionNode.Text = sessionNode.Text + ": " + 
 											new DateTime(session.Activate.Ticks).ToShortTimeString() + " - " +
 											new DateTime(session.Deactivate.Ticks).ToShortTimeString() + 
-											" (" + (session.Deactivate.TotalMinutes - session.Activate.TotalMinutes) + " mins)";
+											" (" + (session.Deactivate.TotalMinutes - session.Activate.TotalMinutes + 1440) % 1440 + " mins)";
 										// When MoveToNextAttribute returns false, the reader is
 										// left on the last attribute. This child node therefore
 										// shows only that attribute.
@@ -452,6 +453,7 @@ namespace ProfileTimer
 					{
 						targetDate = new DateTime(DateTime.Today.Ticks + m_tsNextEventTime.Ticks, DateTimeKind.Utc);
 					}
+					int iVolume = m_CurrentSession.SoundOptions.Volume;
 					if (this.NextAction == MT.Common.Declarations.Action.AT_ACTIVATE)
 					{
 						// Here vibrate wins over ring, which is the reverse of the immediate
@@ -472,6 +474,7 @@ namespace ProfileTimer
 					}
 					else // Deactivate => revert to device default
 					{
+						iVolume = m_DefaultSoundOptions.Volume;
 						if (m_DefaultSoundOptions.Vibrate)
 						{
 							sActionFileToCreate = "_action_vibrate";
@@ -491,7 +494,7 @@ namespace ProfileTimer
 					// being set up.
 					if (m_IsInitialLoad) // one action file ever created per scheduled launch of PT
 					{
-						Methods.CreateActionFile(sActionFileToCreate, m_CurrentSession.SoundOptions.Volume);
+						Methods.CreateActionFile(sActionFileToCreate, iVolume);
 						Methods.RunAppAtTime(MT.Common.Declarations.m_AppPath + "\\Scheduler.exe", new TimeSpan(targetDate.Ticks - DateTime.Now.Ticks));
 					}				
 				}
@@ -756,7 +759,7 @@ namespace ProfileTimer
 					// The prefix from GetNextActionFilePrefix keeps several queued task files
 					// distinct in the app folder.
 					string taskFile = Methods.GetNextActionFilePrefix(MT.Common.Declarations.m_AppPath, @"_task_") + "_task_" + sAppKey;
-					System.IO.File.Create(MT.Common.Declarations.m_AppPath + "\\" + taskFile);
+					System.IO.File.Create(MT.Common.Declarations.m_AppPath + "\\" + taskFile).Close();
 					// This time is only for the log and the label. The actual launch delay was
 					// already passed to RunAppAtTime above.
 					DateTime targetDateTime = new DateTime(DateTime.Now.Ticks + new TimeSpan(0, minsToRun, 0).Ticks);

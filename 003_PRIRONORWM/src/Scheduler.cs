@@ -13,7 +13,7 @@ namespace PRIRONOR.WM
     {
         #region member variables / fields / properties
 
-        private static Declarations.DeviceSoundOptions m_DefaultSoundOptions = null;
+        private static Declarations.DeviceSoundOptions m_DefaultSoundOptions = new Declarations.DeviceSoundOptions();
         private static Declarations.DeviceSoundOptions m_NextActionSoundOptions = null;
         private static List<Declarations.DayProfile> m_listDayProfiles = new List<MT.Common.Declarations.DayProfile>(7);
         private static String m_sAction = "";
@@ -70,9 +70,9 @@ namespace PRIRONOR.WM
                     // if the action file doesn't specify a volume use volume for current session
                     if (iVolume == -1)
                     {
-                        // m_DefaultSoundOptions is only assigned by GetNextSchedulableEvent, which
-                        // runs after this branch, so here it still holds its initial null value
-                        // within this process.
+                        // m_DefaultSoundOptions is only read from config.xml by GetNextSchedulableEvent,
+                        // which runs after this branch, so here it still holds its initial volume 0
+                        // and the current volume is kept.
                         iVolume = m_DefaultSoundOptions.Volume;
                     }
 
@@ -101,9 +101,9 @@ namespace PRIRONOR.WM
                 // Shifts the numeric prefix of the remaining action files down by one so the next
                 // queued action becomes the single "1_action_*" file the next run looks for.
                 Methods.DecrementFilesNames("_action_");
-                // Uses m_dtEventTime as left by GetNextSessionFromList; if no session matched, it
-                // keeps the last value assigned there, or its initial DateTime value if the loop
-                // never assigned one.
+                // Uses m_dtEventTime as left by GetNextSessionFromList; when config.xml can't be
+                // read or no session matched, GetNextSchedulableEvent has thrown and this is not
+                // reached.
                 SetupNextAction();
             }
             catch (Exception ex)
@@ -209,8 +209,8 @@ namespace PRIRONOR.WM
                         {
                             //if it's in the session, that means the current action is that the alerts need to start watching for profile changes again (i.e. the default snooze value)
                             m_sAction = WinningSoundOption(m_DefaultSoundOptions);
-                            //but the sound options we set for the file are from the session that just passed
-                            m_NextActionSoundOptions = session.SoundOptions;
+                            //and the sound options we set for the file are the defaults too
+                            m_NextActionSoundOptions = m_DefaultSoundOptions;
                             return;
                         }
                         //lastly, if its after both the activate time and deactivate time, then we are in a night wrap in which the session started 
@@ -218,8 +218,8 @@ namespace PRIRONOR.WM
                         if (session.Activate > session.Deactivate)
                         {
                             m_sAction = WinningSoundOption(m_DefaultSoundOptions);
-                            //but the sound options we set for the file are from the session that just passed
-                            m_NextActionSoundOptions = session.SoundOptions;
+                            //and the sound options we set for the file are the defaults too
+                            m_NextActionSoundOptions = m_DefaultSoundOptions;
                             m_dtEventTime = m_dtEventTime.AddDays(1);
                             return;
                         }
@@ -235,11 +235,9 @@ namespace PRIRONOR.WM
         {
             try
             {
-                // The reader is never closed here, so the config file stays open until the process
-                // ends. Profiles are appended to the static list, so this method is meant to run
-                // once per process.
-                XmlReader reader = XmlReader.Create(Declarations.m_AppPath + "\\config.xml");
-
+                // Profiles are appended to the static list, so this method is meant to run once per
+                // process. The reader is closed once the loop ends or throws.
+                using (XmlReader reader = XmlReader.Create(Declarations.m_AppPath + "\\config.xml"))
                 while (reader.Read())
                 {
                     if (reader.NodeType == XmlNodeType.Element)
@@ -315,14 +313,14 @@ namespace PRIRONOR.WM
                 GetNextSessionFromList();
 
                 // The action file's name comes from the winning mode, while the volume comes from
-                // m_NextActionSoundOptions; when leaving a session, that is the session's own
-                // volume, not the default's.
+                // m_NextActionSoundOptions; when leaving a session, that is the default's volume.
                 Methods.CreateActionFile(Methods.GetActionFileName(m_sAction), m_NextActionSoundOptions.Volume);
 
             }
             catch (Exception ex)
             {
                 Logger.WriteToLog("The following error occurred: " + ex.Message);
+                throw; // Main then keeps the performed action file and schedules nothing
             }
         }
         #endregion
