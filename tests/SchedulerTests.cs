@@ -9,7 +9,7 @@ namespace ProfileTimer.Tests
     {
         // S1 and the choice of the next event: today's session is given in minutes from now
         // (activate, deactivate); the performed action is the queued 1_action_* file with its
-        // volume, and the queued one holds the session's volume 2, the default's 4 or Monday's 1.
+        // volume, and the queued one holds the session's volume 2, the default's 4 or tomorrow's 1.
         [SkippableTheory]
         [InlineData("next session today", "ring", "3", 60, 120, "1_action_vibrate", 60, 0, "2")]
         [InlineData("next session today after a ring with no volume", "ring", "", 60, 120, "1_action_vibrate", 60, 0, "2")]
