@@ -51,7 +51,7 @@ namespace Evvivan
 					{
 						// The name is tried as a window class first, then as a window title.
 						IntPtr hwnd = CoreDLL.FindWindow(sProcessName, null);
-						if (hwnd == (IntPtr)0)
+						if (hwnd == IntPtr.Zero)
 						{
 							hwnd=CoreDLL.FindWindow(null,sProcessName);
 						}			
