@@ -51,7 +51,7 @@ namespace ProfileTimer
 		private MT.Common.Declarations.Session           m_CurrentSession;
 		private List<MT.Common.Declarations.DayProfile>  m_listDayProfiles = new List<MT.Common.Declarations.DayProfile>(7);
 		private int                            m_iTimerIntervalInMins = 1; // 1 Min
-		private int                            m_iDayTimerIntervalInMins = 60; // 1 Hour
+		private int                            m_iDayTimerIntervalInSecs = 60; // 1 Min
 		private bool                           m_IsInitialLoad = true;
 		private bool                           m_RestoreDefaultsOnExit;
 		private bool                           m_InitialStart = true;
@@ -345,7 +345,7 @@ namespace ProfileTimer
 		{
 			m_DayLabelTimer = new System.Windows.Forms.Timer();
 			// 60 * 1000 = 60000 ms, so the day label is rebuilt once a minute.
-			m_DayLabelTimer.Interval = m_iDayTimerIntervalInMins * 1000;
+			m_DayLabelTimer.Interval = m_iDayTimerIntervalInSecs * 1000;
 			m_DayLabelTimer.Enabled = true;
 			m_DayLabelTimer.Tick += new EventHandler(m_DayLabelTimer_Tick);
 		}
