@@ -33,12 +33,12 @@ namespace PRIRONOR.WM
                 // create instance of PT control sound wrapper...
                 var oSoundLib = new SoundControl_Interop();
 
-                string[] sActionFile = Directory.GetFiles(MT.Common.Declarations.m_AppPath, "1_action_*");
+                string[] sActionFiles = Directory.GetFiles(MT.Common.Declarations.m_AppPath, "1_action_*");
 
                 // Exactly one queued action file must exist; zero or several means the queue
                 // cannot be trusted, so every action file is removed and the run stops without
                 // scheduling a next run.
-                if (sActionFile.Length != 1)
+                if (sActionFiles.Length != 1)
                 {
                     Methods.DeleteAnyFilesByType("action");
                     string sMessage = "Action files were incorrectly configured. Please restart PT.";
@@ -48,24 +48,24 @@ namespace PRIRONOR.WM
                     return;
                 }
 
-                if (sActionFile[0].Contains("_action_vibrate"))
+                if (sActionFiles[0].Contains("_action_vibrate"))
                 {
                     sAction = "vibrate";
                     oSoundLib.SetRingerVibrate();
                 }
-                else if (sActionFile[0].Contains("_action_silent"))
+                else if (sActionFiles[0].Contains("_action_silent"))
                 {
                     sAction = "silent";
                     oSoundLib.SetRingerOff();
                 }
-                else if (sActionFile[0].Contains("_action_ring"))
+                else if (sActionFiles[0].Contains("_action_ring"))
                 {
                     sAction = "ring";
                     // turn on ring...
                     oSoundLib.SetRingerOn();
 
                     //Then set the volume...
-                    int iVolume = Methods.GetDesiredVolume(sActionFile[0]);
+                    int iVolume = Methods.GetDesiredVolume(sActionFiles[0]);
 
                     // if the action file doesn't specify a volume use volume for current session
                     if (iVolume == -1)
@@ -96,7 +96,7 @@ namespace PRIRONOR.WM
                 // performed one is deleted and the remaining names shifted down, so the new file
                 // takes part in the renumbering.
                 GetNextSchedulableEvent();
-                DeletePerformedActionFile(sActionFile[0]);
+                DeletePerformedActionFile(sActionFiles[0]);
                 Methods.PlaySound(string.Empty); // just in case a different profile sound is still playing from this process
                 // Shifts the numeric prefix of the remaining action files down by one so the next
                 // queued action becomes the single "1_action_*" file the next run looks for.
