@@ -7,7 +7,7 @@ namespace ProfileTimer.Tests
 {
     public class SchedulerTests
     {
-        // S1 and the choice of the next event: today's session is given in minutes from now
+        // The choice of the next event: today's session is given in minutes from now
         // (activate, deactivate); the performed action is the queued 1_action_* file with its
         // volume, and the queued one holds the session's volume 2, the default's 4 or tomorrow's 1.
         [SkippableTheory]
